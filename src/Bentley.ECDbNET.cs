@@ -28,4 +28,9 @@ namespace Bentley.ECDbNET
         /// </summary>
         Error           = 0x8000,
         };
+
+    /// <summary>
+    /// Called with each instance that a query finds, before it is returned to the caller.
+    /// </summary>
+    public delegate void PreprocessInstance (IECInstance instance);
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Security;
@@ -351,6 +352,181 @@ namespace Bentley.ECDbNET
             {
             // Inserts with an empty set of string options.
             return InsertIECInstance (instance, new Dictionary<string, string>());
+            }
+
+        /// <summary>
+        /// Reading ECDbSchemaLocater.Locater registers it with ECObjects.
+        /// </summary>
+        private static void Initialize ()
+            {
+            s_isInitialized = true;
+            ECDbSchemaLocater locater = ECDbSchemaLocater.Locater;
+            BelnoRex.BeSQLite.Db.Initialize (s_assetPath);
+            }
+
+        private static unsafe void dgn_ECDb_RegisterFunctions (BelnoRex.BeSQLite.Db* db, BelnoRex.BeSQLite.DbFunction* function)
+            {
+            db->AddFunction (function);
+            }
+
+        /// <summary>
+        /// Opens the file, or with Create makes it with the options' encoding and page size. Null
+        /// when it can't be opened or is no ECDb file, or exists already for Create.
+        /// </summary>
+        public static unsafe ECDb ConnectToExistingDb (string fileName, ECDbConnectionOptions options)
+            {
+            if (!s_isInitialized)
+                Initialize ();
+
+            BelnoRex.BeSQLite.Db* db;
+            if (OpenModeOption.Create == options.OpenMode)
+                db = BelnoRex.BeSQLite.Db.CreateNewDb (fileName, EncodingOption.Utf16 == options.Encoding, (int)options.PageSize);
+            else
+                db = BelnoRex.BeSQLite.Db.OpenDb (fileName, OpenModeOption.ReadOnly == options.OpenMode, OpenModeOption.SharedCache == options.OpenMode);
+
+            if (null == db)
+                return null;
+
+            dgn_ECDb_RegisterFunctions (db, (BelnoRex.BeSQLite.DbFunction*)NativeECDbPInvoke.GetECDbManagerDbFunction ());
+            return new ECDb (new IntPtr (db));
+            }
+
+        /// <summary>
+        /// Locates a schema of this ECDb, from the per-db cache, else from the file; null if none.
+        /// </summary>
+        public unsafe IECSchema LocateSchema (string schemaName, int majorVersion, int minorVersion, SchemaMatchType schemaMatchType)
+            {
+            IECSchema schema = GetSchemaFromPerDbCache (schemaName, majorVersion, minorVersion, schemaMatchType);
+            BelnoRex.ECN.ECSchema* nativeSchema;
+            if (null != schema || !RetrieveNativeSchema (&nativeSchema, schemaName))
+                return schema;
+
+            schema = CreateManagedSchema (nativeSchema);
+            if (!PerDbCache.Matches (schema, schemaName, majorVersion, minorVersion, schemaMatchType))
+                return null;
+
+            PerDbCache.GetForDb(m_ecDb).Add (schema, nativeSchema);
+            return schema;
+            }
+
+        private static unsafe IECSchema CreateManagedSchema (BelnoRex.ECN.ECSchema* nativeSchema)
+            {
+            ECSchema schema = new ECSchema (new string (nativeSchema->GetName ()->c_str ()), (int)nativeSchema->GetVersionMajor (), (int)nativeSchema->GetVersionMinor ());
+            List<ECClass> classes = new List<ECClass> ();
+            for (int i = 0; i < nativeSchema->GetClassCount (); i++)
+                {
+                BelnoRex.ECN.ECClass* nativeClass = nativeSchema->GetClass (i);
+                string className = new string (nativeClass->GetName ()->c_str ());
+                ECClass ecClass = nativeClass->IsRelationshipClass () ? new ECRelationshipClass (className) : new ECClass (className);
+                for (int j = 0; j < nativeClass->GetPropertyCount (); j++)
+                    ecClass.AddProperty (new ECProperty (new string (nativeClass->GetPropertyName (j)->c_str ()), (PrimitiveType)nativeClass->GetPropertyType (j)));
+                schema.AddClass (ecClass);
+                classes.Add (ecClass);
+                }
+
+            // Base classes, sources and targets are set once all classes exist.
+            for (int i = 0; i < classes.Count; i++)
+                {
+                BelnoRex.ECN.ECClass* nativeClass = nativeSchema->GetClass (i);
+                if (null != nativeClass->GetBaseClass ())
+                    classes[i].BaseClass = schema[new string (nativeClass->GetBaseClass ()->GetName ()->c_str ())];
+
+                ECRelationshipClass relationshipClass = classes[i] as ECRelationshipClass;
+                if (null != relationshipClass)
+                    {
+                    relationshipClass.Source = schema[new string (nativeClass->GetSource ()->GetName ()->c_str ())];
+                    relationshipClass.Target = schema[new string (nativeClass->GetTarget ()->GetName ()->c_str ())];
+                    }
+                }
+            return schema;
+            }
+
+        [return: MarshalAs (UnmanagedType.U1)]
+        private unsafe bool                     RetrieveNativeSchema (BelnoRex.ECN.ECSchema **nativeSchema, string schemaName)
+            {
+            *nativeSchema = ((BelnoRex.BeSQLite.Db*)m_ecDb.GetECDbP ())->GetSchema (schemaName);
+            return null != *nativeSchema;
+            }
+
+        [return: MarshalAs (UnmanagedType.U1)]
+        private unsafe bool                     RetrieveNativeECClass (BelnoRex.ECN.ECClass **nativeClass, IECClass managedClass)
+            {
+            BelnoRex.ECN.ECSchema* nativeSchema;
+            *nativeClass = RetrieveNativeSchema (&nativeSchema, managedClass.Schema) ? nativeSchema->GetClassP (managedClass.Name) : null;
+            return null != *nativeClass;
+            }
+
+        /// <summary>
+        /// Imports a native copy of the schema, or with update adds its new classes and properties.
+        /// </summary>
+        private unsafe BentleyStatus ImportOrUpdateSchemas (IECSchema schema, bool update)
+            {
+            BelnoRex.ECN.ECSchemaReadContext* context = BelnoRex.ECN.ECSchemaReadContext.CreateContext ();
+            BelnoRex.ECN.ECSchema* nativeSchema = context->CreateSchema (((IECNamed)schema).Name, (uint)schema.VersionMajor, (uint)schema.VersionMinor);
+            foreach (IECClass ecClass in schema.GetClasses ())
+                {
+                IECRelationshipClass relationshipClass = ecClass as IECRelationshipClass;
+                BelnoRex.ECN.ECClass* nativeClass = nativeSchema->CreateClass (ecClass.Name, null != relationshipClass, ecClass.BaseClass?.Name,
+                    relationshipClass?.Source.Name, relationshipClass?.Target.Name);
+                foreach (IECProperty property in ecClass.Properties (false))
+                    nativeClass->CreatePrimitiveProperty (property.Name, (BelnoRex.ECN.PrimitiveType)property.Type);
+                }
+
+            bool imported = ((BelnoRex.BeSQLite.Db*)m_ecDb.GetECDbP ())->ImportSchema (nativeSchema, update);
+            context->Release ();
+            if (!imported)
+                return BentleyStatus.Error;
+
+            PerDbCache.RemoveFromDb (m_ecDb);
+            m_ecDb.SaveChanges ();
+            return BentleyStatus.Success;
+            }
+
+        /// <summary>
+        /// One InstanceCount instance for each class counted; see InstanceCountHelper.
+        /// </summary>
+        private IEnumerable<IECInstance> GetInstanceCounts (ECQuery query)
+            {
+            return EnumerableAdapter.Create <IECInstance, IECInstance> (new ECDbInstanceCollection (m_ecDb, query));
+            }
+
+        /// <summary>
+        /// One instance for each distinct combination of the selected properties' values.
+        /// </summary>
+        private IEnumerable<IECInstance> GetDistinctPropertyValues (ECQuery query)
+            {
+            return EnumerableAdapter.Create <IECInstance, IECInstance> (new ECDbInstanceCollection (m_ecDb, query));
+            }
+
+        /// <summary>
+        /// Inserts the instance (a relationship's source and target first), sets its InstanceId
+        /// and saves; null when the file can't be written. The options are not read here.
+        /// </summary>
+        public unsafe IECInstance InsertIECInstance (IECInstance instance, Dictionary<string, string> options)
+            {
+            IECClass ecClass = instance.ClassDefinition;
+            BelnoRex.ECN.ECClass* nativeClass;
+            if (!RetrieveNativeECClass (&nativeClass, ecClass))
+                throw ThrowingPolicy.Apply (new ClassNotFound (ecClass.Name, ((IECNamed)ecClass.Schema).Name));
+
+            ECDInstanceFactory factory = new ECDInstanceFactory ();
+            BelnoRex.ECN.StandaloneECInstance* nativeInstance = nativeClass->CreateInstance ();
+            IECRelationshipInstance relationshipInstance = instance as IECRelationshipInstance;
+            if (null != relationshipInstance)
+                factory.ConvertManagedInstanceToNative ((BelnoRex.ECN.StandaloneECRelationshipInstance*)nativeInstance, relationshipInstance);
+            else
+                factory.ConvertManagedInstanceToNative (nativeInstance, instance);
+
+            long instanceId = ((BelnoRex.BeSQLite.Db*)m_ecDb.GetECDbP ())->InsertInstance (nativeInstance);
+            nativeInstance->Release ();
+            if (0 == instanceId)
+                return null;
+
+            instance.InstanceId = instanceId.ToString (CultureInfo.InvariantCulture);
+            if (null != m_changeEventContext)
+                m_changeEventContext.AddChange (ChangeType.Insert, instance);
+            m_ecDb.SaveChanges ();
+            return instance;
             }
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
@@ -144,6 +145,38 @@ namespace Bentley.ECDbNET
             BelnoRex.ECN.StandaloneECInstance* nativeInstance = (BelnoRex.ECN.StandaloneECInstance*) standaloneECInstanceRefPtr.ToPointer();
 
             return this.ConvertManagedInstanceToNative(nativeInstance, managedInstance);
+            }
+
+        unsafe public ECOStatus ConvertManagedInstanceToNative(BelnoRex.ECN.StandaloneECInstance* nativeInstance, IECInstance managedInstance)
+            {
+            foreach (IECPropertyValue propertyValue in managedInstance)
+                nativeInstance->SetValue(propertyValue.AccessString, propertyValue.Value);
+            return ECOStatus.Success;
+            }
+        /// <summary>
+        /// Copies the values and the ids of the source and target, which must be in the file.
+        /// </summary>
+        unsafe public ECOStatus ConvertManagedInstanceToNative(BelnoRex.ECN.StandaloneECRelationshipInstance* nativeInstance, IECRelationshipInstance managedInstance)
+            {
+            nativeInstance->SetSourceId(Int64.Parse(managedInstance.Source.InstanceId, CultureInfo.InvariantCulture));
+            nativeInstance->SetTargetId(Int64.Parse(managedInstance.Target.InstanceId, CultureInfo.InvariantCulture));
+            return this.ConvertManagedInstanceToNative((BelnoRex.ECN.StandaloneECInstance*)nativeInstance, managedInstance);
+            }
+        /// <summary>
+        /// Copies the native instance's id and its values of the managed instance's properties.
+        /// </summary>
+        static internal unsafe void CopyNativeInstanceData(IECInstance toInstance, BelnoRex.ECN.StandaloneECInstance* fromInstance)
+            {
+            long instanceId = fromInstance->GetInstanceId();
+            if (0 != instanceId)
+                toInstance.InstanceId = instanceId.ToString(CultureInfo.InvariantCulture);
+
+            foreach (IECProperty property in toInstance.ClassDefinition.Properties(true))
+                {
+                object value = fromInstance->GetValue(property.Name);
+                if (null != value)
+                    toInstance[property.Name] = value;
+                }
             }
 
         unsafe public ECDInstanceFactory(ECSchemaReadContext* schemaReadContext)

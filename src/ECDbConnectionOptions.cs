@@ -167,4 +167,40 @@ namespace Bentley.ECDbNET
         #endregion
 
         }
+
+    /// <summary>
+    /// How a file is opened; the names are the values of the OpenMode field, in the order of its
+    /// display labels.
+    /// </summary>
+    public enum OpenModeOption
+        {
+        ReadOnly,
+        ReadWrite,
+        Create,
+        SharedCache,
+        }
+
+    /// <summary>
+    /// The text encoding of a file that is created.
+    /// </summary>
+    public enum EncodingOption
+        {
+        Utf8,
+        Utf16,
+        }
+
+    /// <summary>
+    /// The page size in bytes of a file that is created; Default keeps SQLite's.
+    /// </summary>
+    public enum PageSizeOption
+        {
+        Default = 0,
+        Page1K = 1024,
+        Page2K = 2048,
+        Page4K = 4096,
+        Page8K = 8192,
+        Page16K = 16384,
+        Page32K = 32768,
+        Page64K = 65536,
+        }
     }

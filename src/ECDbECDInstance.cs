@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
 
+using Bentley.ECObjects;
 using Bentley.ECObjects.Instance;
 using Bentley.ECObjects.Schema;
 using Bentley.EC.Persistence.Query;
@@ -56,6 +59,47 @@ namespace Bentley.ECDbNET
         public ECDbECDInstance(IECClass ecClass)
             : base(ecClass)
             {
+            }
+
+        /// <summary>
+        /// Loads the relationships of each RelatedSelectCriteria's class whose source (Forward) or
+        /// target (Backward) this instance is, with the instance at the other end.
+        /// </summary>
+        private unsafe void SelectRelatedInstances()
+            {
+            if (null == m_selectRelatedCriteria || null == m_ecDb)
+                return;
+
+            ECDbManager manager = new ECDbManager(m_ecDb);
+            foreach (RelatedInstanceSelectCriteria criteria in m_selectRelatedCriteria)
+                {
+                IECRelationshipClass relationshipClass = criteria.RelationshipClass;
+                bool forward = RelatedInstanceDirection.Forward == criteria.Direction;
+                string ecSql = String.Format(CultureInfo.InvariantCulture, "SELECT * FROM [{0}].[{1}] WHERE {2}ECInstanceId = ?", ((IECNamed)relationshipClass.Schema).Name, relationshipClass.Name, forward ? "Source" : "Target");
+                BelnoRex.BeSQLite.ECSqlStatement* statement = ((BelnoRex.BeSQLite.Db*)m_ecDb.GetECDbP())->PrepareECSql(ecSql);
+                if (null == statement)
+                    continue;
+
+                statement->BindValue(1, Int64.Parse(InstanceId, CultureInfo.InvariantCulture));
+                while (statement->Step())
+                    {
+                    BelnoRex.ECN.StandaloneECInstance* nativeInstance = statement->GetInstance();
+                    BelnoRex.ECN.StandaloneECRelationshipInstance* nativeRelationship = (BelnoRex.ECN.StandaloneECRelationshipInstance*)nativeInstance;
+                    ECRelationshipInstance relationship = new ECRelationshipInstance(relationshipClass);
+                    ECDInstanceFactory.CopyNativeInstanceData(relationship, nativeInstance);
+
+                    IECClass otherClass = forward ? relationshipClass.Target : relationshipClass.Source;
+                    long otherId = forward ? nativeRelationship->GetTargetId() : nativeRelationship->GetSourceId();
+                    ECQuery query = new ECQuery(otherClass);
+                    query.WhereClause.Add(new ECKeyExpression(new ECKey(((IECNamed)otherClass.Schema).Name, otherClass.Name, otherId.ToString(CultureInfo.InvariantCulture))));
+                    IECInstance other = manager.FindInstances(query).FirstOrDefault();
+
+                    relationship.Source = forward ? this : other;
+                    relationship.Target = forward ? other : this;
+                    m_relationshipCollection.Add(relationship);
+                    }
+                statement->Close();
+                }
             }
         }
     }

@@ -62,6 +62,32 @@ namespace Bentley.ECDbNET
             PrepareNewStatement();
             }
 
+        /// <summary>
+        /// Prepares the statement at m_index with the query's values. With no statement left, or
+        /// one that can't be prepared, the enumerator is empty.
+        /// </summary>
+        private void PrepareNewStatement()
+            {
+            BelnoRex.BeSQLite.Db* db = (BelnoRex.BeSQLite.Db*)m_parent.ECDb.GetECDbP();
+            BelnoRex.BeSQLite.ECSqlStatement* statement = null;
+            if (null != db && m_index < m_ecSqlStrings.Count)
+                statement = db->PrepareECSql(m_ecSqlStrings[m_index]);
+
+            m_isEmpty = (null == statement);
+            m_nativeResources = null;
+            if (m_isEmpty)
+                return;
+
+            if (null != m_query)
+                {
+                for (int ii = 0; ii < m_query.ParameterValues.Count; ++ii)
+                    statement->BindValue(ii + 1, m_query.ParameterValues[ii]);
+                }
+
+            m_nativeResources = (ECDbInstanceEnumeratorData*)NativeMemory.Alloc((nuint)sizeof(ECDbInstanceEnumeratorData));
+            m_nativeResources->m_statement = statement;
+            }
+
         internal event PreprocessInstance OnInstanceFound;
         /// <summary>
         /// Steps through the statements in order. When one statement runs out of rows, its native
@@ -117,6 +143,40 @@ namespace Bentley.ECDbNET
             }
         #endregion
         #region IEnumerator<IECInstance> Members
+
+        /// <summary>
+        /// The current row as a new instance, handed to the OnInstanceFound handlers first; for a
+        /// count query, an InstanceCount instance.
+        /// </summary>
+        public IECInstance Current
+            {
+            get
+                {
+                if (null == m_factory)
+                    {
+                    m_factory = new ECDbECDInstanceFactory();
+                    m_factory.LocateSchemaContext = m_parent.ECDb;
+                    }
+
+                BelnoRex.BeSQLite.ECSqlStatement* statement = m_nativeResources->m_statement;
+                BelnoRex.ECN.StandaloneECInstance* nativeInstance = statement->GetInstance();
+                IECInstance instance;
+                if (InstanceCountHelper.IsInstanceCountQuery(m_query))
+                    {
+                    instance = InstanceCountHelper.CreateInstanceCount(m_factory, nativeInstance->GetClass(), statement->GetValue("Count"));
+                    }
+                else
+                    {
+                    instance = m_factory.CreateInstance(m_factory.LookupManagedClass(nativeInstance->GetClass()), 0);
+                    ECDInstanceFactory.CopyNativeInstanceData(instance, nativeInstance);
+                    }
+
+                ((ECDbECDInstance)instance).Db = m_parent.ECDb;
+                if (null != OnInstanceFound)
+                    OnInstanceFound(instance);
+                return instance;
+                }
+            }
 
         public void Dispose()
             {
@@ -215,6 +275,18 @@ namespace Bentley.ECDbNET
         internal void SetOnInstanceChanged(PreprocessInstance PreprocessInstanceHandler)
             {
             m_PreprocessInstanceHandler = PreprocessInstanceHandler;
+            }
+
+        private void AddDerivedClasses(IECClass ecClass, List<IECClass> derivedClasses)
+            {
+            foreach (IECClass derivedClass in ecClass.DerivedClasses)
+                {
+                if (derivedClasses.Contains(derivedClass))
+                    continue;
+
+                derivedClasses.Add(derivedClass);
+                this.AddDerivedClasses(derivedClass, derivedClasses);
+                }
             }
 
         virtual public IEnumerator RawGetEnumerator()
