@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 
+using Bentley.EC.Persistence.Query;
 using Bentley.ECObjects.Instance;
 using Bentley.ECObjects.Schema;
 using Xunit;
@@ -28,12 +29,13 @@ namespace Bentley.ECDbNET.Tests
             Assert.NotNull (db.Manager.LocateSchema ("Test", 1, 0, SchemaMatchType.Exact));
             ECSchema updated = TestDb.CreateSchema (1);
             ((ECClass)updated["Element"]).AddProperty (new ECProperty ("Color", PrimitiveType.String));
-            ECClass window = TestDb.AddClass (updated, new ECClass ("Window") { BaseClass = updated["Element"] }, "Width", PrimitiveType.Double);
+            ECClass window = TestDb.AddClass (updated, new ECClass ("Window") { BaseClass = updated["Wall"] });
             Assert.Equal (BentleyStatus.Success, db.Manager.UpdateSchema (updated));
+            Assert.Null (db.Manager.LocateSchema ("Test", 1, 0, SchemaMatchType.Exact));
             Assert.NotNull (db.Manager.LocateSchema ("Test", 1, 1, SchemaMatchType.Exact)["Window"]);
-            db.Insert (new StandaloneECDInstance (window), "Name", "Window", "Color", "white");
-            db.Insert (new StandaloneECDInstance (updated["Wall"]), "Name", "Wall", "Color", "grey");
-            Assert.Equal ("Wall(Wall  grey  ) Window(Window  white )", db.Find ("SELECT * FROM Test.Element ORDER BY Name"));
+            db.Insert (new StandaloneECDInstance (window), "Color", "white");
+            db.Insert (new StandaloneECDInstance (updated["Wall"]), "Color", "grey");
+            Assert.Equal ("Wall(  grey  ) Window(  white  )", db.Find (new ECQuery (updated["Element"])));
             Assert.Equal (BentleyStatus.Error, db.Manager.UpdateSchema (new ECSchema ("Other", 1, 0)));
             }
 
