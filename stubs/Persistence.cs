@@ -26,7 +26,7 @@ namespace Bentley.EC.Persistence
 
 namespace Bentley.EC.Persistence.Query
     {
-    public enum RelationalOperator { EQ, NE, LT, GT }
+    public enum RelationalOperator { EQ }
 
     public enum RelatedInstanceDirection { Forward, Backward }
 
@@ -68,7 +68,7 @@ namespace Bentley.EC.Persistence.Query
 
     public class PropertyExpression (RelationalOperator relationalOperator, IECProperty property, object value) : WhereCriterion
         {
-        private static readonly string[] s_operators = { "=", "<>", "<", ">" };
+        private static readonly string[] s_operators = { "=" };
 
         public IECProperty Property { get; } = property;
 
