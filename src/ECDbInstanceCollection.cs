@@ -32,9 +32,9 @@ namespace Bentley.ECDbNET
         int m_index = 0;
         object System.Collections.IEnumerator.Current { get { return Current; } }
         /// <summary>
-        /// Frees the native statement data, which is a 32-byte block, and then always saves pending
-        /// database changes. This includes the finalizer path, where it first logs that Dispose was
-        /// missed.
+        /// Frees the native statement data, which is a 32-byte block, and then saves pending
+        /// database changes. The finalizer path logs that Dispose was missed and saves nothing, as
+        /// it runs on another thread while the database may be in use.
         /// </summary>
         internal void DisposeNativeResources([MarshalAs(UnmanagedType.U1)] bool calledFromFinalizer)
             {
@@ -51,7 +51,8 @@ namespace Bentley.ECDbNET
 
             // Changes may have been made to the database during the instance iteration.
             // The changes should be saved to disk or undone.
-            m_parent.ECDb.SaveChanges();
+            if (!calledFromFinalizer)
+                m_parent.ECDb.SaveChanges();
             }
         internal ECDbInstanceEnumerator(ECDbInstanceCollection parent, List<string> ecSqlStrings, ECQuery query)
             {

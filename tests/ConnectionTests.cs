@@ -48,11 +48,16 @@ namespace Bentley.ECDbNET.Tests
             }
 
         [Fact]
-        public void ConnectionIsFoundAgainAndClosesTheFile ()
+        public unsafe void ConnectionIsFoundAgainAndClosesTheFile ()
             {
             using TestDb db = new TestDb ();
             Assert.Same (db.Connection, ECDbRepositoryConnectionAccessor.GetFrom (db.Repository));
             db.Insert ("Room");
+            BelnoRex.BeSQLite.Db* nativeDb = (BelnoRex.BeSQLite.Db*)db.Connection.ECDb.GetECDbP ();
+            nativeDb->InsertInstance (nativeDb->GetSchema ("Test")->GetClassP ("Room")->CreateInstance ());
+            new Action (() => db.Manager.FindInstances ("SELECT * FROM Test.Room").GetEnumerator ()) ();
+            GC.Collect ();
+            GC.WaitForPendingFinalizers ();
             db.Connection.Close ();
             db.Connection.Dispose ();
             Assert.Null (db.Connection.ECDb);
