@@ -40,9 +40,9 @@ namespace Bentley.ECDbNET
             // LatestWriteCompatible lets a newer managed schema stand in for the native one, so
             // the match is not required to be exact. The located schema comes from the context in
             // LocateSchemaContext, which may be null.
-            managedSchema = Bentley.ECObjects.ECObjects.LocateSchema(new string(((NativeStringBuffer*)ecSchema->GetName())->c_str()), (int)ecSchema->GetVersionMajor(), (int)ecSchema->GetVersionMinor(), SchemaMatchType.LatestWriteCompatible, null, m_managedSchemaContext);
+            managedSchema = Bentley.ECObjects.ECObjects.LocateSchema(new string(ecSchema->GetName()->c_str()), (int)ecSchema->GetVersionMajor(), (int)ecSchema->GetVersionMinor(), SchemaMatchType.LatestWriteCompatible, null, m_managedSchemaContext);
             if (null == managedSchema)
-                throw ThrowingPolicy.Apply(new Bentley.ECObjects.ECObjectsException.SchemaNotFound(new string(((NativeStringBuffer*)ecSchema->GetFullSchemaName())->c_str())));
+                throw ThrowingPolicy.Apply(new Bentley.ECObjects.ECObjectsException.SchemaNotFound(new string(ecSchema->GetFullSchemaName()->c_str())));
 
             // Both directions are stored together so the two caches stay in step. A managed schema
             // reached from two native pointers keeps only the last pointer in the reverse map.
@@ -63,10 +63,10 @@ namespace Bentley.ECDbNET
                 return managedClass;
 
             IECSchema managedSchema = LookupManagedSchema(ecClass->GetSchema());
-            string className = new string(((NativeStringBuffer*)ecClass->GetName())->c_str());
+            string className = new string(ecClass->GetName()->c_str());
             managedClass = managedSchema[className];
             if (null == managedClass)
-                throw ThrowingPolicy.Apply(new Bentley.ECObjects.ECObjectsException.ClassNotFound(className, ((Bentley.ECObjects.IECNamed)managedSchema).Name));
+                throw ThrowingPolicy.Apply(new Bentley.ECObjects.ECObjectsException.ClassNotFound(className, managedSchema.Name));
 
             m_managedClassToNativeClassCache[managedClass] = classPtr;
             m_nativeClassToManagedClassCache[classPtr] = managedClass;

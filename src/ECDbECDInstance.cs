@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 
-using Bentley.ECObjects;
 using Bentley.ECObjects.Instance;
 using Bentley.ECObjects.Schema;
 using Bentley.EC.Persistence.Query;
@@ -75,7 +74,7 @@ namespace Bentley.ECDbNET
                 {
                 IECRelationshipClass relationshipClass = criteria.RelationshipClass;
                 bool forward = RelatedInstanceDirection.Forward == criteria.Direction;
-                string ecSql = String.Format(CultureInfo.InvariantCulture, "SELECT * FROM [{0}].[{1}] WHERE {2}ECInstanceId = ?", ((IECNamed)relationshipClass.Schema).Name, relationshipClass.Name, forward ? "Source" : "Target");
+                string ecSql = String.Format(CultureInfo.InvariantCulture, "SELECT * FROM [{0}].[{1}] WHERE {2}ECInstanceId = ?", relationshipClass.Schema.Name, relationshipClass.Name, forward ? "Source" : "Target");
                 BelnoRex.BeSQLite.ECSqlStatement* statement = ((BelnoRex.BeSQLite.Db*)m_ecDb.GetECDbP())->PrepareECSql(ecSql);
                 if (null == statement)
                     continue;
@@ -91,7 +90,7 @@ namespace Bentley.ECDbNET
                     IECClass otherClass = forward ? relationshipClass.Target : relationshipClass.Source;
                     long otherId = forward ? nativeRelationship->GetTargetId() : nativeRelationship->GetSourceId();
                     ECQuery query = new ECQuery(otherClass);
-                    query.WhereClause.Add(new ECKeyExpression(new ECKey(((IECNamed)otherClass.Schema).Name, otherClass.Name, otherId.ToString(CultureInfo.InvariantCulture))));
+                    query.WhereClause.Add(new ECKeyExpression(new ECKey(otherClass.Schema.Name, otherClass.Name, otherId.ToString(CultureInfo.InvariantCulture))));
                     IECInstance other = manager.FindInstances(query).FirstOrDefault();
 
                     relationship.Source = forward ? this : other;

@@ -80,7 +80,7 @@ namespace Bentley.ECDbNET
 
             // The lookup goes by name only, so the managed schema's version is not part of this
             // match.
-            if (RetrieveNativeSchema (nativeSchema, ((IECNamed)managedSchema).Name))
+            if (RetrieveNativeSchema (nativeSchema, managedSchema.Name))
                 {
                 PerDbCache.GetForDb(m_ecDb).Add(managedSchema, *nativeSchema);
                 return true;
@@ -462,7 +462,7 @@ namespace Bentley.ECDbNET
         private unsafe BentleyStatus ImportOrUpdateSchemas (IECSchema schema, bool update)
             {
             BelnoRex.ECN.ECSchemaReadContext* context = BelnoRex.ECN.ECSchemaReadContext.CreateContext ();
-            BelnoRex.ECN.ECSchema* nativeSchema = context->CreateSchema (((IECNamed)schema).Name, (uint)schema.VersionMajor, (uint)schema.VersionMinor);
+            BelnoRex.ECN.ECSchema* nativeSchema = context->CreateSchema (schema.Name, (uint)schema.VersionMajor, (uint)schema.VersionMinor);
             foreach (IECClass ecClass in schema.GetClasses ())
                 {
                 IECRelationshipClass relationshipClass = ecClass as IECRelationshipClass;
@@ -507,7 +507,7 @@ namespace Bentley.ECDbNET
             IECClass ecClass = instance.ClassDefinition;
             BelnoRex.ECN.ECClass* nativeClass;
             if (!RetrieveNativeECClass (&nativeClass, ecClass))
-                throw ThrowingPolicy.Apply (new ClassNotFound (ecClass.Name, ((IECNamed)ecClass.Schema).Name));
+                throw ThrowingPolicy.Apply (new ClassNotFound (ecClass.Name, ecClass.Schema.Name));
 
             ECDInstanceFactory factory = new ECDInstanceFactory ();
             BelnoRex.ECN.StandaloneECInstance* nativeInstance = nativeClass->CreateInstance ();

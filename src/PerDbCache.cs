@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 
-using Bentley.ECObjects;
 using Bentley.ECObjects.Schema;
 
 namespace Bentley.ECDbNET
@@ -32,7 +31,7 @@ namespace Bentley.ECDbNET
         /// </summary>
         internal static bool Matches (IECSchema schema, string schemaName, int majorVersion, int minorVersion, SchemaMatchType schemaMatchType)
             {
-            if (((IECNamed)schema).Name != schemaName || schema.VersionMajor != majorVersion)
+            if (schema.Name != schemaName || schema.VersionMajor != majorVersion)
                 return false;
 
             switch (schemaMatchType)
