@@ -5,7 +5,6 @@ using System.Linq;
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
-using System.Runtime.ExceptionServices;
 
 using Bentley.EC.Persistence.Query;
 using Bentley.ECObjects.Schema;
@@ -43,9 +42,8 @@ namespace Bentley.ECDbNET
 
             if (null != m_nativeResources)
                 {
-                ECDbInstanceEnumeratorData* o = m_nativeResources;
-                o->Destruct();
-                NativeModule.Delete((void*) o, 32);
+                m_nativeResources->Destruct();
+                NativeModule.Delete(m_nativeResources, 32);
                 m_nativeResources = null;
                 }
 
@@ -111,7 +109,7 @@ namespace Bentley.ECDbNET
             if (m_nativeResources != null)
                 {
                 m_nativeResources->Destruct();
-                NativeModule.Delete((void*) m_nativeResources, 32);
+                NativeModule.Delete(m_nativeResources, 32);
                 }
 
             PrepareNewStatement();
@@ -134,7 +132,6 @@ namespace Bentley.ECDbNET
             {
             DisposeNativeResources(true);
             }
-        [HandleProcessCorruptedStateExceptions]
         virtual protected void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
             {
             if (disposing)

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
-using System.Runtime.ExceptionServices;
 
 
 using Bentley.Collections;
@@ -21,14 +20,10 @@ namespace Bentley.ECDbNET
         /// </summary>
         public void Close()
             {
-            System.IDisposable disposableECDb = m_ecDb;
             if (null != m_ecDb)
                 {
                 PerDbCache.RemoveFromDb(m_ecDb);
-                disposableECDb = m_ecDb;
-                if (disposableECDb != null)
-                    disposableECDb.Dispose();
-
+                m_ecDb.Dispose();
                 m_ecDb = null;
                 }
             }
@@ -60,20 +55,12 @@ namespace Bentley.ECDbNET
             }
 
         /// <summary>
-        /// Both paths close the database. Close also runs from the finalizer, where the database
+        /// Closes the database either way. Close also runs from the finalizer, where the database
         /// object may already have been finalized.
         /// </summary>
-        [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
             {
-            if (disposing)
-                {
-                Close();
-                }
-            else
-                {
-                Close();
-                }
+            Close();
             }
         public void Dispose()
             {
