@@ -190,7 +190,7 @@ namespace Bentley.ECDbNET
         private ECQuery m_query;
         private int m_count = -1;
         List<string> m_ecSqlStrings;
-        PreprocessInstance m_PreprocessInstanceHandler = null;
+        PreprocessInstance m_preprocessInstanceHandler = null;
         /// <summary>
         /// Wraps a single ready-made ECSql statement. m_query stays null.
         /// </summary>
@@ -270,9 +270,9 @@ namespace Bentley.ECDbNET
                 }
             }
         internal ECDb ECDb { get { return m_ecDb; } }
-        internal void SetOnInstanceChanged(PreprocessInstance PreprocessInstanceHandler)
+        internal void SetOnInstanceChanged(PreprocessInstance preprocessInstanceHandler)
             {
-            m_PreprocessInstanceHandler = PreprocessInstanceHandler;
+            m_preprocessInstanceHandler = preprocessInstanceHandler;
             }
 
         private void AddDerivedClasses(IECClass ecClass, List<IECClass> derivedClasses)
@@ -309,8 +309,8 @@ namespace Bentley.ECDbNET
             {
 
             var ecDbInstanceEnumerator = new ECDbInstanceEnumerator (this, m_ecSqlStrings, m_query);
-            if (null != m_PreprocessInstanceHandler)
-                ecDbInstanceEnumerator.OnInstanceFound += m_PreprocessInstanceHandler;
+            if (null != m_preprocessInstanceHandler)
+                ecDbInstanceEnumerator.OnInstanceFound += m_preprocessInstanceHandler;
 
             return ecDbInstanceEnumerator;
             }
